@@ -4,6 +4,34 @@ using System.Windows;
 
 namespace Revv
 {
+    public enum Kind { Unknown, Bloat, Background, Hardware, Work, App }
+
+    public sealed class AppInfo
+    {
+        public Kind Kind { get; }
+        public string Label { get; }
+        public string What { get; }
+
+        public AppInfo(Kind kind, string label, string what)
+        {
+            Kind = kind;
+            Label = label;
+            What = what;
+        }
+    }
+
+    public sealed class ServiceInfo
+    {
+        public bool StopByDefault { get; }
+        public string What { get; }
+
+        public ServiceInfo(bool stop, string what)
+        {
+            StopByDefault = stop;
+            What = what;
+        }
+    }
+
     public static class Kb
     {
         public static readonly HashSet<string> VitalNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "system", "idle", "system idle process", "registry", "smss", "csrss", "wininit", "winlogon", "services", "lsass", "lsaiso", "svchost", "dwm", "explorer", "fontdrvhost", "memory compression", "secure system", "sihost", "ctfmon", "runtimebroker", "taskhostw", "dllhost", "conhost", "openconsole", "audiodg", "searchhost", "searchindexer", "searchprotocolhost", "searchfilterhost", "startmenuexperiencehost", "shellexperiencehost", "shellhost", "textinputhost", "applicationframehost", "lockapp", "securityhealthsystray", "securityhealthservice", "msmpeng", "nissrv", "mpdefendercoreservice", "defendersessionhelper", "smartscreen", "sgrmbroker", "wudfhost", "dashost", "spoolsv", "wmiprvse", "unsecapp", "nvcontainer", "nvdisplay.container", "rtkauduservice64", "amdfendrsr", "atiesrxx", "atieclxx" };

@@ -268,7 +268,7 @@ namespace Revv
                 }
 
                 // known clutter, or a mystery exe working away unseen
-                g.DefaultClose = !g.Locked && (g.Kind == Kind.Useless || (g.Kind == Kind.Background && !g.Window));
+                g.DefaultClose = !g.Locked && (g.Kind == Kind.Bloat || (g.Kind == Kind.Background && !g.Window));
                 g.Detail = root.Path + (string.IsNullOrEmpty(root.Cmd) || !Kb.ScriptRunners.Contains(root.Name)
                     ? "" : "\n" + Trim(root.Cmd, 300));
                 result.Apps.Add(g);

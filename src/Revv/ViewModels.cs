@@ -5,6 +5,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 
 namespace Revv {
@@ -23,6 +25,10 @@ namespace Revv {
         }
 
         public void Raise(string name) { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(name)); }
+    }
+
+    public static class Conv {
+        public static readonly IValueConverter Bool = new BooleanToVisibilityConverter();
     }
 
     internal static class Palette {
@@ -159,5 +165,41 @@ namespace Revv {
         public Brush StatusBg { get { return T.Status == TipStatus.Good ? Palette.GreenBg : T.Status == TipStatus.Warn ? Palette.AmberBg : Palette.BlueBg; } }
 
         public TipVM(Tip t) { T = t; }
+    }
+
+    public sealed class MainVM : Observable {
+        public Action SearchChanged;
+        public string Greeting { get { return Get<string>(); } set { Put(value); } }
+        public string HomeStatus { get { return Get<string>(); } set { Put(value); } }
+        public string ProtectedText { get { return Get<string>(); } set { Put(value); } }
+        public string PlanTitle { get { return Get<string>(); } set { Put(value); } }
+        public string PlanSub { get { return Get<string>(); } set { Put(value); } }
+        public string PlanMore { get { return Get<string>(); } set { Put(value); } }
+        public string PlanSummary { get { return Get<string>(); } set { Put(value); } }
+        public string BoostSubtitle { get { return Get<string>(); } set { Put(value); } }
+        public string ConfirmText { get { return Get<string>(); } set { Put(value); } }
+        public string SideStatus { get { return Get<string>(); } set { Put(value); } }
+        public string MemPct { get { return Get<string>(); } set { Put(value); } }
+        public string MemText { get { return Get<string>(); } set { Put(value); } }
+        public string CpuPct { get { return Get<string>(); } set { Put(value); } }
+        public string CpuText { get { return Get<string>(); } set { Put(value); } }
+        public string BoostedSince { get { return Get<string>(); } set { Put(value); } }
+        public string StartupSummary { get { return Get<string>(); } set { Put(value); } }
+        public string CheckupSummary { get { return Get<string>(); } set { Put(value); } }
+        public string SearchText { get { return Get<string>(); } set { if (Put(value) && SearchChanged != null) SearchChanged(); } }
+        public Brush SideDot { get { return Get<Brush>(); } set { Put(value); } }
+        public Brush MemBrush { get { return Get<Brush>(); } set { Put(value); } }
+        public Brush CpuBrush { get { return Get<Brush>(); } set { Put(value); } }
+        public Geometry MemArc { get { return Get<Geometry>(); } set { Put(value); } }
+        public Geometry CpuArc { get { return Get<Geometry>(); } set { Put(value); } }
+        public List<AppItemVM> PlanItems { get { return Get<List<AppItemVM>>(); } set { Put(value); } }
+        public List<AppItemVM> PlanPreview { get { return Get<List<AppItemVM>>(); } set { Put(value); } }
+        public ObservableCollection<SectionVM> Sections { get; } = new ObservableCollection<SectionVM>();
+        public ObservableCollection<ServiceVM> Services { get; } = new ObservableCollection<ServiceVM>();
+        public ObservableCollection<StartupVM> StartupItems { get; } = new ObservableCollection<StartupVM>();
+        public ObservableCollection<TipVM> Tips { get; } = new ObservableCollection<TipVM>();
+        public bool IsBoosted { get { return Get<bool>(); } set { Put(value); } }
+        public bool CanBoostAgain { get { return Get<bool>(); } set { Put(value); } }
+        public bool ShowServices { get { return Get<bool>(); } set { Put(value); } }
     }
 }
