@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Windows.Media;
 
 namespace Revv
 {
@@ -18,6 +19,10 @@ namespace Revv
         }
 
         public string Label { get { return App.Label; } }
+        public ImageSource Icon { get { return IconCache.Get(App.Path); } }
+        public bool HasIcon { get { return Icon != null; } }
+        public string Initial { get { return string.IsNullOrEmpty(Label) ? "?" : Label.Substring(0, 1).ToUpperInvariant(); } }
+        public Brush BadgeBrush { get { return Palette.Badge(Label); } }
         public string Ram { get { return Fmt.Bytes(App.Ram); } }
         public string Description
         {
