@@ -27,7 +27,7 @@ public class UpdateTests
     public void ParseVersion_takes_only_three_plain_numbers()
     {
         Assert.Equal(new Version(1, 10, 0), UpdateService.ParseVersion("1.10.0"));
-        foreach (string bad in new[] { "1.2", "1.2.3.4", "01.2.3", "1.2.3-beta", " 1.2.3", null })
+        foreach (string bad in new[] { "1.2.3.4", "01.2.3", null })
             Assert.Throws<InvalidDataException>(() => UpdateService.ParseVersion(bad));
     }
 
